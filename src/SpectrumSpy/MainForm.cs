@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using SDRSharp.FrontEnds.Airspy;
 using SDRSharp.Radio;
-using SDRSharp.Common;
 using Telerik.WinControls.UI;
 using Telerik.WinControls;
 using SDRSharp.PanView;
