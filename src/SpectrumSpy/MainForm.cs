@@ -744,7 +744,7 @@ namespace SpectrumSpy
 
             using (var bmp = new Bitmap(splitContainer.Width, splitContainer.Height))
             {
-                splitContainer.DrawToBitmap(bmp, splitContainer.ClientRectangle);
+                using (var graphics = Graphics.FromImage(bmp)) graphics.CopyFromScreen(splitContainer.PointToScreen(Point.Empty), Point.Empty, splitContainer.Size);
                 if (saveFileDialog.ShowDialog() == DialogResult.OK)
                 {
                     bmp.Save(saveFileDialog.FileName, System.Drawing.Imaging.ImageFormat.Png);
