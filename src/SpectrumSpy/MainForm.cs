@@ -44,14 +44,14 @@ namespace SpectrumSpy
             private unsafe Complex* _partialIQ;
             private unsafe float* _partialPower;
 
-            private unsafe UnsafeBuffer _partialIQBuffer = UnsafeBuffer.Create(32768, sizeof(Complex));
+            private unsafe UnsafeBuffer _partialIQBuffer = UnsafeBuffer.Create(FFTSize, sizeof(Complex));
 
-            private UnsafeBuffer _partialPowerBuffer = UnsafeBuffer.Create(16384, 4);
+            private UnsafeBuffer _partialPowerBuffer = UnsafeBuffer.Create(SpectrumSize, 4);
 
             public unsafe RenderingContext()
             {
-                _partialIQ = (Complex*)(void*)_partialIQBuffer;
-                _partialPower = (float*)(void*)_partialPowerBuffer;
+                _partialIQ = (Complex*)_partialIQBuffer;
+                _partialPower = (float*)_partialPowerBuffer;
             }
 
             public bool Busy
@@ -538,7 +538,7 @@ namespace SpectrumSpy
             {
                 _renderingContexts[i] = new RenderingContext();
             }
-            _power = (float*)(void*)_powerBuffer;
+            _power = (float*)_powerBuffer;
             InitializeComponent();
             ThemeResolutionService.ApplicationThemeName = "Fluent";
         }
@@ -772,7 +772,7 @@ namespace SpectrumSpy
 
             for (int i = 0; i < FFTSize; i++)
             {
-                dst[i] = (Complex)(src[i] * _window[i]);
+                dst[i] = src[i] * _window[i];
             }
 
             context.Busy = true;

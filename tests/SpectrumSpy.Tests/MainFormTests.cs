@@ -117,7 +117,7 @@ namespace SpectrumSpy.Tests
         public unsafe void PlaySweepsTheSpanAndStopsAgain()
         {
             Environment.SetEnvironmentVariable("AIRSPY_SIGNALS", "101.3");
-            var power = (float*)(void*)Get<UnsafeBuffer>("_powerBuffer");
+            var power = (float*)Get<UnsafeBuffer>("_powerBuffer");
             Get<RadButton>("playStopButton").PerformClick();
             Assert.NotNull(Get<AirspyDevice>("_device"));
 
