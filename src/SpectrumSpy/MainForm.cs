@@ -108,7 +108,7 @@ namespace SpectrumSpy
         private RadLabel label7;
         private RadSpinEditor minYNumericUpDown;
         private RadSpinEditor maxYNumericUpDown;
-        private RadButton sceenshotButton;
+        private RadButton screenshotButton;
         private FluentTheme fluentTheme1;
 
         private RenderingContext[] _renderingContexts;
@@ -152,7 +152,7 @@ namespace SpectrumSpy
             this.maxYNumericUpDown = new RadSpinEditor();
             this.minYNumericUpDown = new RadSpinEditor();
             this.label3 = new RadLabel();
-            this.sceenshotButton = new RadButton();
+            this.screenshotButton = new RadButton();
             this.splitContainer = new SplitContainer();
             this.spectrumAnalyzer = new SpectrumAnalyzer();
             this.waterfall = new Waterfall();
@@ -172,7 +172,7 @@ namespace SpectrumSpy
             ((System.ComponentModel.ISupportInitialize)(this.maxYNumericUpDown)).BeginInit();
             ((System.ComponentModel.ISupportInitialize)(this.minYNumericUpDown)).BeginInit();
             ((System.ComponentModel.ISupportInitialize)(this.label3)).BeginInit();
-            ((System.ComponentModel.ISupportInitialize)(this.sceenshotButton)).BeginInit();
+            ((System.ComponentModel.ISupportInitialize)(this.screenshotButton)).BeginInit();
             ((System.ComponentModel.ISupportInitialize)(this.splitContainer)).BeginInit();
             this.splitContainer.Panel1.SuspendLayout();
             this.splitContainer.Panel2.SuspendLayout();
@@ -213,7 +213,7 @@ namespace SpectrumSpy
             this.settingsTableLayoutPanel.Controls.Add(this.maxYNumericUpDown, 9, 0);
             this.settingsTableLayoutPanel.Controls.Add(this.minYNumericUpDown, 7, 0);
             this.settingsTableLayoutPanel.Controls.Add(this.label3, 5, 0);
-            this.settingsTableLayoutPanel.Controls.Add(this.sceenshotButton, 15, 0);
+            this.settingsTableLayoutPanel.Controls.Add(this.screenshotButton, 15, 0);
             this.settingsTableLayoutPanel.Dock = DockStyle.Top;
             this.settingsTableLayoutPanel.Location = new Point(0, 0);
             this.settingsTableLayoutPanel.Margin = new Padding(0);
@@ -402,15 +402,15 @@ namespace SpectrumSpy
             this.label3.TabIndex = 5;
             this.label3.Text = "MHz";
             // 
-            // sceenshotButton
+            // screenshotButton
             // 
-            this.sceenshotButton.Anchor = AnchorStyles.None;
-            this.sceenshotButton.Image = Properties.Resources.camera;
-            this.sceenshotButton.Location = new Point(947, 13);
-            this.sceenshotButton.Name = "sceenshotButton";
-            this.sceenshotButton.Size = new Size(30, 29);
-            this.sceenshotButton.TabIndex = 0;
-            this.sceenshotButton.Click += new EventHandler(this.sceenshotButton_Click);
+            this.screenshotButton.Anchor = AnchorStyles.None;
+            this.screenshotButton.Image = Properties.Resources.camera;
+            this.screenshotButton.Location = new Point(947, 13);
+            this.screenshotButton.Name = "screenshotButton";
+            this.screenshotButton.Size = new Size(30, 29);
+            this.screenshotButton.TabIndex = 0;
+            this.screenshotButton.Click += new EventHandler(this.screenshotButton_Click);
             // 
             // splitContainer
             // 
@@ -522,7 +522,7 @@ namespace SpectrumSpy
             ((System.ComponentModel.ISupportInitialize)(this.maxYNumericUpDown)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.minYNumericUpDown)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.label3)).EndInit();
-            ((System.ComponentModel.ISupportInitialize)(this.sceenshotButton)).EndInit();
+            ((System.ComponentModel.ISupportInitialize)(this.screenshotButton)).EndInit();
             this.splitContainer.Panel1.ResumeLayout(false);
             this.splitContainer.Panel2.ResumeLayout(false);
             ((System.ComponentModel.ISupportInitialize)(this.splitContainer)).EndInit();
@@ -735,7 +735,7 @@ namespace SpectrumSpy
             spectrumAnalyzer.SpectrumStyle = AvailableStyles[displayStyleComboBox.SelectedIndex];
         }
 
-        private void sceenshotButton_Click(object sender, EventArgs e)
+        private void screenshotButton_Click(object sender, EventArgs e)
         {
             SaveFileDialog saveFileDialog = new SaveFileDialog();
 
