@@ -332,7 +332,7 @@ namespace SpectrumSpy
             this.rfGainTrackBar.Size = new Size(136, 34);
             this.rfGainTrackBar.TabIndex = 7;
             this.rfGainTrackBar.Value = 5F;
-            this.rfGainTrackBar.ValueChanged += new EventHandler(this.rfGainTrackBar_Scroll);
+            this.rfGainTrackBar.ValueChanged += new EventHandler(this.rfGainTrackBar_ValueChanged);
             // 
             // label5
             // 
@@ -722,7 +722,7 @@ namespace SpectrumSpy
             ResetVFO();
         }
 
-        private void rfGainTrackBar_Scroll(object sender, EventArgs e)
+        private void rfGainTrackBar_ValueChanged(object sender, EventArgs e)
         {
             if (_device != null)
             {
